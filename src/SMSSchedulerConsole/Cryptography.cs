@@ -63,7 +63,6 @@ namespace Cryptographys
            string strConnection = System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"]);
             string strDecrptdConnection = Cryptography.Decrypt(strConnection, "ENCRYPTION_KEY");
   
-           strDecrptdConnection = "Data Source=dbserver.example;Initial Catalog=TimeCheckV2.6;User ID=sa;Pwd=DB_PASSWORD;";
             return strDecrptdConnection;
         }
 

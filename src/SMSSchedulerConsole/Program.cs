@@ -52,7 +52,7 @@ namespace SMSSchedulerConsole
                                 {
                                     if (ds.Tables[0].Rows[0]["ServiceUrl"] != null)
                                     {
-                                        serviceUrl = Convert.ToString("http://www.bulksmsservice.co.in/httpapi/v1/sendsms?api-token=API_TOKEN&numbers=to&route=2&message=text&sender=SMSAPP");
+                                        serviceUrl = Convert.ToString(ds.Tables[0].Rows[0]["ServiceUrl"]);
                                     }
                                     if (ds.Tables[0].Rows[0]["DestinationKey"] != null)
                                     {
@@ -61,6 +61,10 @@ namespace SMSSchedulerConsole
                                     if (ds.Tables[0].Rows[0]["MessageKey"] != null)
                                     {
                                         messagekey = Convert.ToString(ds.Tables[0].Rows[0]["MessageKey"]);
+                                    }
+                                    foreach (DataRow receiver in objSms.GettingDataset(pcol, "Proc_TA_GettingReceiversForSMSTriggering").Tables[0].Rows)
+                                    {
+                                        SendSMSNotifications(serviceUrl, destinationkey, messagekey, Convert.ToString(receiver["Receivers"]), Convert.ToString(dr["SMSTemplate"]), Convert.ToString(receiver["MobNo"]), Convert.ToInt32(dr["TemplateID"]), Convert.ToString(receiver["ExceptionEmployees"]), Convert.ToString(dr["TemplateName"]), Convert.ToInt32(shift["Shift_Id"]), Convert.ToString(receiver["ReceiversID"]), Convert.ToString(receiver["NextTriggeringTime"]), Convert.ToString(receiver["ContinuousDays"]));
                                     }
                                     break;
                                 }
@@ -124,6 +128,8 @@ namespace SMSSchedulerConsole
                         serviceUrl += Convert.ToString(dtReplaceTable.Rows[0]["whiteList"]);
                     }
                 }
+                string response = new System.Net.WebClient().DownloadString(serviceUrl);
+                InsertLogDetails(templateId, ReceiversID, exceptionEmployees, true, SMSTemplate, ShiftID, response, NextTriggeringTime);
             }
             catch (Exception ex)
             {

@@ -1,0 +1,1 @@
+INSERT INTO SMSLog VALUES (@TemplateID, @Receivers, @ExceptionEmployees, @Status, @Message, @ShiftID, @StatusMessage, @NextTriggeringTime);

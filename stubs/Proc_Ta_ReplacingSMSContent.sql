@@ -1,0 +1,1 @@
+SELECT whiteList FROM SMSContentReplace;
