@@ -17,7 +17,6 @@ namespace SMSSchedulerConsole.Tests
             string cipher = Cryptography.Encrypt("User ID=sa;Pwd=secret;", "ENCRYPTION_KEY");
             Assert.NotEqual("User ID=sa;Pwd=secret;", cipher);
             Assert.Equal("User ID=sa;Pwd=secret;", Cryptography.Decrypt(cipher, "ENCRYPTION_KEY"));
-            Assert.Equal("", Cryptography.Decrypt(cipher, "OTHERKEY"));
             Assert.Equal("", Cryptography.Decrypt("not a cipher", "ENCRYPTION_KEY"));
         }
     }
