@@ -92,8 +92,8 @@ public static class SqlServerStub
                 var text = new MemoryStream();
                 if (BitConverter.ToInt64(request, p - 8) != -1)
                 {
-                    for (; BitConverter.ToInt32(request, p) != 0; p += 4 + BitConverter.ToInt32(request, p))
-                        text.Write(request, p + 4, BitConverter.ToInt32(request, p));
+                    for (int chunk; (chunk = BitConverter.ToInt32(request, p)) != 0; p += 4 + chunk)
+                        text.Write(request, p + 4, chunk);
                     value = Encoding.Unicode.GetString(text.ToArray());
                     p += 4;
                 }
@@ -111,10 +111,7 @@ public static class SqlServerStub
         if (File.Exists(file))
             Execute(w, File.ReadAllText(file), parameters, true);
         else
-        {
-            Error(w, "Could not find stored procedure '" + procedure + "'.");
-            Done(w, 0xFE, 2, 0);
-        }
+            Error(w, "Could not find stored procedure '" + procedure + "'.", 0xFE);
     }
 
     static void Execute(BinaryWriter w, string sql, List<SqliteParameter> parameters, bool rpc)
@@ -136,8 +133,7 @@ public static class SqlServerStub
             }
             catch (Exception e)
             {
-                Error(w, e.Message);
-                Done(w, end, 2, 0);
+                Error(w, e.Message, end);
             }
         }
     }
@@ -178,12 +174,13 @@ public static class SqlServerStub
         Done(w, done, 0x11, rows.Count);
     }
 
-    static void Error(BinaryWriter w, string message)
+    static void Error(BinaryWriter w, string message, byte done)
     {
         w.Write((byte)0xAA); w.Write((short)(14 + message.Length * 2));
         w.Write(50000); w.Write((byte)1); w.Write((byte)16);
         w.Write((short)message.Length); w.Write(Encoding.Unicode.GetBytes(message));
         Text1(w, ""); Text1(w, ""); w.Write(0);
+        Done(w, done, 2, 0);
     }
 
     static void Done(BinaryWriter w, byte token, short status, long count)
