@@ -87,9 +87,9 @@ namespace SMSSchedulerConsole
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                WriteErrorLog(ex.ToString());
             }
         }
         #endregion  "GET NOTIFICATION SCHEDULE"
@@ -104,7 +104,7 @@ namespace SMSSchedulerConsole
             {
                 if (serviceUrl.Contains("=" + destinationKey))
 
-                    serviceUrl = serviceUrl.Replace("=" + destinationKey, "=" + MobNo);
+                    serviceUrl = serviceUrl.Replace("=" + destinationKey, "=" + Uri.EscapeDataString(MobNo));
                 if (SMSTemplate.Contains("{User Name}"))
                 {
                     SMSTemplate = SMSTemplate.Replace("{User Name}", receivers);
@@ -118,7 +118,7 @@ namespace SMSSchedulerConsole
                     SMSTemplate = SMSTemplate.Replace("{Date}", DateTime.Now.ToString("dd-MM-yyyy"));
                 }
                 if (serviceUrl.Contains("=" + messageKey))
-                    serviceUrl = serviceUrl.Replace("=" + messageKey, "=" + SMSTemplate);
+                    serviceUrl = serviceUrl.Replace("=" + messageKey, "=" + Uri.EscapeDataString(SMSTemplate));
              DataTable dtReplaceTable = new DataTable();
                 dtReplaceTable = GetWhiteListData();
                 if (dtReplaceTable.Rows.Count > 0)
@@ -133,7 +133,7 @@ namespace SMSSchedulerConsole
             }
             catch (Exception ex)
             {
-                InsertLogDetails(templateId, ReceiversID, exceptionEmployees, true, SMSTemplate, ShiftID, ex.ToString(), NextTriggeringTime);
+                InsertLogDetails(templateId, ReceiversID, exceptionEmployees, false, SMSTemplate, ShiftID, ex.ToString(), NextTriggeringTime);
                 WriteErrorLog("Triggered Date & Time: " + DateTime.Now.ToString() + Environment.NewLine + "Template Name: " + TemplateName + Environment.NewLine + "Shift ID" +
                     Environment.NewLine +
            "Error in SMS Triggering : " + ex.Message.ToString() +

@@ -44,11 +44,13 @@ namespace SMSSchedulerConsole.Tests
         }
 
         [Fact]
-        public void RunReportsAMissingGatewayOrActiveTemplateInTheErrorLogFile()
+        public void RunReportsADatabaseErrorOrAMissingGatewayOrActiveTemplateInTheErrorLogFile()
         {
             try
             {
-                Sql("BEGIN; DELETE FROM SMSGatewayConfiguration; SELECT 1");
+                Sql("BEGIN; DROP TABLE Shift; SELECT 1");
+                Assert.Contains("SqlException", RunAndReadErrorLog());
+                Sql("DELETE FROM SMSGatewayConfiguration; SELECT 1");
                 Assert.Contains("SMS gateway details are configured", RunAndReadErrorLog());
                 Sql("UPDATE SMSTemplate SET IsActive = 0; SELECT 1");
                 Assert.Contains("Templates are not in active mode", RunAndReadErrorLog());
@@ -66,8 +68,9 @@ namespace SMSSchedulerConsole.Tests
             {
                 Sql("BEGIN; DELETE FROM SMSLog; UPDATE SMSGatewayConfiguration SET ServiceUrl = replace(ServiceUrl, ':8080', ':1'); SELECT 1");
                 Assert.Contains("Error in SMS Triggering", RunAndReadErrorLog());
-                var log = Sql("SELECT StatusMessage FROM SMSLog");
+                var log = Sql("SELECT StatusMessage, Status FROM SMSLog");
                 Assert.Equal(2, log.Rows.Count);
+                Assert.Equal(0, log.Rows[0]["Status"]);
                 Assert.Contains("WebException", (string)log.Rows[0]["StatusMessage"]);
             }
             finally
@@ -77,13 +80,13 @@ namespace SMSSchedulerConsole.Tests
         }
 
         [Fact]
-        public void WhiteListIsAppendedToTheGatewayUrl()
+        public void GatewayUrlCarriesTheWholeNumberAndMessageAndTheWhiteList()
         {
             try
             {
-                Sql("BEGIN; DELETE FROM SMSLog; UPDATE SMSContentReplace SET whiteList = '&numbers=9000000000'; SELECT 1");
+                Sql("BEGIN; DELETE FROM SMSLog; UPDATE SMSContentReplace SET whiteList = '&numbers=9000000000'; UPDATE Employee SET EmployeeName = 'Ravi & Co', MobileNo = '+919876543210' WHERE EmployeeID = 1; SELECT 1");
                 new Program().GetSMSSchedule();
-                Assert.StartsWith("SMS sent to 9876543210,9000000000: Dear Ravi", (string)Sql("SELECT StatusMessage FROM SMSLog WHERE Receivers = '1'").Rows[0][0]);
+                Assert.StartsWith("SMS sent to +919876543210,9000000000: Dear Ravi & Co, you have been absent", (string)Sql("SELECT StatusMessage FROM SMSLog WHERE Receivers = '1'").Rows[0][0]);
             }
             finally
             {
