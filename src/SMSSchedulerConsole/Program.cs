@@ -14,7 +14,6 @@ namespace SMSSchedulerConsole
         static void Main(string[] args)
         {
             Program SMS = new Program();            
-            DataSet ds = new DataSet();
             SMS.GetSMSSchedule();   
         }
 
@@ -99,7 +98,6 @@ namespace SMSSchedulerConsole
         /// </summary>
         public void SendSMSNotifications(string serviceUrl, string destinationKey, string messageKey, string receivers, string SMSTemplate, string MobNo, int templateId, string exceptionEmployees, string TemplateName, int ShiftID, string ReceiversID, string NextTriggeringTime,string ContinuousDays)
         {
-            StreamWriter memberLogFile = null;
             try
             {
                 if (serviceUrl.Contains("=" + destinationKey))
