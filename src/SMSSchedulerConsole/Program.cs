@@ -26,7 +26,6 @@ namespace SMSSchedulerConsole
             int IsShiftTimingReached;
             try
             {
-                ds = new DataSet();
                 ds = objSms.GettingDataset("Proc_TA_SelectTemplateDetailsForSMSTriggering");
                 destinationkey = string.Empty;
                 messagekey = string.Empty;
@@ -40,7 +39,6 @@ namespace SMSSchedulerConsole
                             gdtShift = objSms.GettingDataTable("Proc_Ta_GettingShiftDetailsForSMS");
                             foreach (DataRow shift in gdtShift.Rows)
                             {
-                                IsShiftTimingReached = 0;
                                 Console.WriteLine("Template Name:" + Convert.ToString(dr["TemplateName"]));
                                 Console.WriteLine("ShiftID:" + Convert.ToString(shift["Shift_Id"]));
                                 SqlParameter p1 = new SqlParameter("@TemplateName", Convert.ToString(dr["TemplateName"]));
@@ -117,8 +115,7 @@ namespace SMSSchedulerConsole
                 }
                 if (serviceUrl.Contains("=" + messageKey))
                     serviceUrl = serviceUrl.Replace("=" + messageKey, "=" + Uri.EscapeDataString(SMSTemplate));
-             DataTable dtReplaceTable = new DataTable();
-                dtReplaceTable = GetWhiteListData();
+                DataTable dtReplaceTable = GetWhiteListData();
                 if (dtReplaceTable.Rows.Count > 0)
                 {
                     if (Convert.ToString(dtReplaceTable.Rows[0]["whiteList"]) != "")
