@@ -131,7 +131,7 @@ namespace SMSSchedulerConsole
                 InsertLogDetails(templateId, ReceiversID, exceptionEmployees, false, SMSTemplate, ShiftID, ex.ToString(), NextTriggeringTime);
                 WriteErrorLog("Triggered Date & Time: " + DateTime.Now.ToString() + Environment.NewLine + "Template Name: " + TemplateName + Environment.NewLine + "Shift ID" +
                     Environment.NewLine +
-           "Error in SMS Triggering : " + ex.Message.ToString() +
+           "Error in SMS Triggering : " + ex.Message +
            Environment.NewLine + "Recipient: " + receivers +
            Environment.NewLine + "Message Content: " + SMSTemplate);
                 WriteErrorLog("*********************************************************************************************");
@@ -148,13 +148,13 @@ namespace SMSSchedulerConsole
             try
             {
                 SqlParameter p1 = new SqlParameter("@TemplateID", Convert.ToString(TemplateId));
-                SqlParameter p2 = new SqlParameter("@Receivers", Convert.ToString(Receivers));
-                SqlParameter p3 = new SqlParameter("@ExceptionEmployees", Convert.ToString(exceptionEmployees));
+                SqlParameter p2 = new SqlParameter("@Receivers", Receivers);
+                SqlParameter p3 = new SqlParameter("@ExceptionEmployees", exceptionEmployees);
                 SqlParameter p4 = new SqlParameter("@Status", Convert.ToInt32(status));
-                SqlParameter p5 = new SqlParameter("@Message", Convert.ToString(message));
-                SqlParameter p6 = new SqlParameter("@ShiftID", Convert.ToInt32(ShiftID));
-                SqlParameter p7 = new SqlParameter("@StatusMessage", Convert.ToString(StatusMessage));
-                SqlParameter p8 = new SqlParameter("@NextTriggeringTime", Convert.ToString(NextTriggeringTime));
+                SqlParameter p5 = new SqlParameter("@Message", message);
+                SqlParameter p6 = new SqlParameter("@ShiftID", ShiftID);
+                SqlParameter p7 = new SqlParameter("@StatusMessage", StatusMessage);
+                SqlParameter p8 = new SqlParameter("@NextTriggeringTime", NextTriggeringTime);
 
                 SqlParameter[] pCol = { p1, p2, p3, p4, p5, p6, p7, p8 };
                 objSms.SP_Execute(pCol, "Proc_TA_InsertSMSLogDetails");
