@@ -142,7 +142,7 @@ namespace SMSSchedulerConsole
         #region "INSERT LOG DETAILS"
         /// <summary>
         /// INSERT SMS LOG INFORMATION INTO DATABASE
-        /// </summary
+        /// </summary>
         public void InsertLogDetails(int TemplateId, string Receivers, string exceptionEmployees, bool status, string message, int ShiftID, string StatusMessage, string NextTriggeringTime)
         {
             try
